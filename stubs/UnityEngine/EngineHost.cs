@@ -317,7 +317,7 @@ namespace UnityEngine
                 return copy;
             }
             if (value is Delegate || (type.Namespace ?? string.Empty).StartsWith("System")) return s_notSerialized;
-            if (!type.IsSerializable) return value;
+            if (!type.IsDefined(typeof(SerializableAttribute), false)) return value;
             if (map.TryGetValue(value, out mapped)) return mapped;
             object clone = System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(type);
             map[value] = clone;
