@@ -247,7 +247,7 @@ namespace UnityEngine
             GameObject source = original as GameObject ?? ((Component)(Object)original).gameObject;
             Dictionary<object, object> map = new Dictionary<object, object>();
             GameObject root = CloneTree(source, parent, map);
-            foreach (KeyValuePair<object, object> pair in map)
+            foreach (KeyValuePair<object, object> pair in new List<KeyValuePair<object, object>>(map))
             {
                 Behaviour b = pair.Key as Behaviour;
                 if (b != null) ((Behaviour)pair.Value).m_enabled = b.m_enabled;
