@@ -7,7 +7,7 @@ using UnityEngine;
 namespace FistVR
 {
     public enum FirearmAudioEventType { HandleUp, HandleBack, HandleForward, FireSelector }
-    public enum FireArmRoundType { a12g_Shotgun, a40_46_Grenade, a20gauge }
+    public enum FireArmRoundType { a12g_Shotgun, a20gauge }
     public enum FireArmMagazineType { mNone, m12GaugeBox, m20GaugeBox }
 
     public class FVRFirearmAudioSet : ScriptableObject

@@ -92,7 +92,7 @@ namespace FistVR
 
     public class AudioEvent { }
 
-    public enum FVRPooledAudioType { Generic, GunShot, GunHand, GunMech }
+    public enum FVRPooledAudioType { Generic }
 
     public static class SM
     {

@@ -349,7 +349,7 @@ namespace UnityEngine
         internal float resumeTime;
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Error, Log, Exception }
 
     public static class Application
     {

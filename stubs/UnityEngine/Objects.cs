@@ -15,7 +15,6 @@ namespace UnityEngine
 
         public virtual string name { get { return m_name; } set { m_name = value; } }
         public int GetInstanceID() { return m_instanceId; }
-        public override string ToString() { return name + " (" + GetType().FullName + ")"; }
 
         private static bool IsNull(Object o) { return ReferenceEquals(o, null) || o.m_destroyed; }
         public static bool operator ==(Object x, Object y)
@@ -150,7 +149,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() { return m_go.GetComponentInChildren<T>(false); }
         public T GetComponentInChildren<T>(bool includeInactive) { return m_go.GetComponentInChildren<T>(includeInactive); }
         public Component GetComponentInChildren(Type type) { return m_go.GetComponentInChildren(type, false); }
-        public T[] GetComponentsInChildren<T>() { return m_go.GetComponentsInChildren<T>(false); }
         public T[] GetComponentsInChildren<T>(bool includeInactive) { return m_go.GetComponentsInChildren<T>(includeInactive); }
     }
 
