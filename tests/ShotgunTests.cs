@@ -122,8 +122,7 @@ public class ShotgunTests : EngineTest
         Assert.Same(butt, tubeFed.StockPos);
         Assert.True(tubeFed.HasActiveShoulderStock && tubeFed.UsesStockedRecoilProfile);
         Assert.True(foregrip.gameObject.activeSelf);
-        Assert.Same(gripSpot, foregrip.transform.parent);
-        Assert.Equal(new Vector3(0f, -0.01f, 0.02f), foregrip.transform.localPosition);
+        Assert.Equal(gripSpot.TransformPoint(new Vector3(0f, -0.01f, 0.02f)), foregrip.transform.position);
         BoxCollider box = foregrip.GetComponent<BoxCollider>();
         Assert.True(box.isTrigger);
         Assert.Equal(new[] { new Vector3(0f, 0f, 0.1f), new Vector3(0.05f, 0.05f, 0.2f) }, new[] { box.center, box.size });
@@ -145,6 +144,7 @@ public class ShotgunTests : EngineTest
         capsule.ColliderType = ModularHandguard.EColliderType.Capsule;
         capsule.ColliderAxis = OpenScripts2_BasePlugin.Axis.Z;
         capsule.TriggerSize = new Vector3(0.03f, 0.15f, 0f);
+        capsule.ForeGripTransformProxy = new TransformProxy(Child(capsule, "GripSpot", new Vector3(0f, -0.01f, 0.05f)));
         ModularHandguard sphere = Part<ModularHandguard>("M26_Handguards", "Stub");
         sphere.ActsLikeForeGrip = true;
         sphere.ColliderType = ModularHandguard.EColliderType.Sphere;
@@ -157,12 +157,15 @@ public class ShotgunTests : EngineTest
         Attach<ModularHandguard>(handguardPoint, "Short");
         CapsuleCollider c = foregrip.GetComponent<CapsuleCollider>();
         Assert.Equal(new object[] { 0.03f, 0.15f, 2, true }, new object[] { c.radius, c.height, c.direction, c.isTrigger });
+        Attach<ModularHandguard>(handguardPoint, "Slick");
+        Step();
+        Assert.True(foregrip != null); // not destroyed with the handguard it stood in
+        Assert.False(foregrip.gameObject.activeSelf);
         Attach<ModularHandguard>(handguardPoint, "Stub");
         Step();
+        Assert.True(foregrip.gameObject.activeSelf);
         Assert.Null(foregrip.GetComponent<CapsuleCollider>());
         Assert.Equal(0.04f, foregrip.GetComponent<SphereCollider>().radius);
-        Attach<ModularHandguard>(handguardPoint, "Slick");
-        Assert.False(foregrip.gameObject.activeSelf);
 
         ModularWeaponPart trigger = Attach<ModularWeaponPart>(addonPoint, "Match Trigger");
         Assert.Equal("MatchTrigger", tubeFed.Trigger.name);

@@ -1,5 +1,5 @@
 // Stand-in for the OpenScripts2 mod: the axis enum and transform proxies (a recorded parent and local pose that a
-// transform can be sent back to), working as the workshop's callers expect.
+// transform can be moved to, keeping its own parent), working as the workshop's callers expect.
 using System;
 using UnityEngine;
 
@@ -30,9 +30,8 @@ namespace OpenScripts2
     {
         public static void GoToTransformProxy(this Transform t, TransformProxy proxy)
         {
-            if (proxy.parent != null) t.SetParent(proxy.parent);
-            t.localPosition = proxy.localPosition;
-            t.localRotation = proxy.localRotation;
+            t.position = proxy.parent != null ? proxy.parent.TransformPoint(proxy.localPosition) : proxy.localPosition;
+            t.rotation = proxy.parent != null ? proxy.parent.rotation * proxy.localRotation : proxy.localRotation;
         }
     }
 }
