@@ -124,6 +124,10 @@ public class InteractiveTests : EngineTest
         Assert.Equal(ClosedBoltForeHandle.ForeHandlePos.Mid, handle.Pos);
         Assert.Equal(0.275f, handle.transform.localPosition.z, 4);
         Assert.Equal(unlock, weapon.PlayedHandlingAudio.Last());
+        handle.EndInteraction(hand);
+        handle.BeginInteraction(hand);
+        HandAt(hand, 0.26f);
+        Assert.Equal(0.275f, handle.transform.localPosition.z, 4); // grabbed again partway back: no jump
         HandAt(hand, 0.1f);
         Assert.Equal(0.2f, handle.transform.localPosition.z, 4);
         Assert.Equal(1f, weapon.Bolt.HandleLerp);

@@ -82,6 +82,11 @@ public class PluginTests : EngineTest
         GameObject lowerCase = Extra("m26").gameObject;
         Group("Barrels_AR", lowerCase);
         MultipleGroupIDAttachment m26 = Extra("M26", "Barrels_AR", "Underbarrels");
+        MultipleGroupIDAttachment unloaded = Extra("Grip", "Grips");
+        MultipleGroupIDAttachment spawned = Object.Instantiate(unloaded);
+        Object.Destroy(unloaded.gameObject); // its bundle unloaded, the copy left in the scene
+        Step();
+        MultipleGroupIDAttachment grip = Extra("Grip", "Grips"); // and loaded again
         ModularWorkshopManager.ModularWorkshopPartsGroupsDictionary = null;
 
         Chainloader.LoadPlugins(Mod);
@@ -92,5 +97,6 @@ public class PluginTests : EngineTest
 
         Assert.Equal(new[] { lowerCase }, ModularWorkshopManager.ModularWorkshopPartsGroupsDictionary["Barrels_AR"].ModularPrefabs);
         Assert.True(In("Underbarrels", m26));
+        Assert.True(In("Grips", grip) && !In("Grips", spawned), "the prefab, not its scene copy");
     }
 }

@@ -139,6 +139,8 @@ public class ShotgunTests : EngineTest
     public void ModularAttachableTubeFed_gives_the_foregrip_its_handguards_collider_and_the_factory_state_back()
     {
         FVRFireArmRecoilProfile stocked = tubeFed.RecoilProfileStocked = ScriptableObject.CreateInstance<FVRFireArmRecoilProfile>();
+        tubeFed.StockPos = Child(tubeFed, "FactoryStock");
+        tubeFed.HasActiveShoulderStock = true;
         ModularHandguard capsule = Part<ModularHandguard>("M26_Handguards", "Short");
         capsule.ActsLikeForeGrip = true;
         capsule.ColliderType = ModularHandguard.EColliderType.Capsule;
@@ -166,6 +168,7 @@ public class ShotgunTests : EngineTest
         Assert.True(foregrip.gameObject.activeSelf);
         Assert.Null(foregrip.GetComponent<CapsuleCollider>());
         Assert.Equal(0.04f, foregrip.GetComponent<SphereCollider>().radius);
+        Assert.Equal(new Collider[] { foregrip.GetComponent<SphereCollider>() }, foregrip.m_colliders);
 
         ModularWeaponPart trigger = Attach<ModularWeaponPart>(addonPoint, "Match Trigger");
         Assert.Equal("MatchTrigger", tubeFed.Trigger.name);
@@ -177,8 +180,8 @@ public class ShotgunTests : EngineTest
         Assert.Same(tubeFed.transform, foregrip.transform.parent);
         Assert.Equal(new Vector3(0f, -0.02f, 0.15f), foregrip.transform.localPosition);
         Assert.False(foregrip.gameObject.activeSelf);
-        Assert.Equal(new object[] { FireArmRoundType.a12g_Shotgun, factoryRecoil, stocked, factoryAudio, false },
-            new object[] { tubeFed.RoundType, tubeFed.RecoilProfile, tubeFed.RecoilProfileStocked, tubeFed.AudioClipSet, tubeFed.UsesStockedRecoilProfile });
+        Assert.Equal(new object[] { FireArmRoundType.a12g_Shotgun, factoryRecoil, stocked, factoryAudio, "FactoryStock", true, true },
+            new object[] { tubeFed.RoundType, tubeFed.RecoilProfile, tubeFed.RecoilProfileStocked, tubeFed.AudioClipSet, tubeFed.StockPos.name, tubeFed.HasActiveShoulderStock, tubeFed.UsesStockedRecoilProfile });
     }
 
     [Fact]

@@ -60,6 +60,7 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 
     private float m_curWeaponZ;
     private float m_grabOffsetZ = 0f;
+    private float m_grabHandleZ = 0f;
     private bool m_hasRattledLocked = false;
 
     private ClosedBoltForeHandle.ForeHandlePos m_lastPos = ClosedBoltForeHandle.ForeHandlePos.Forward;
@@ -110,6 +111,7 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 
             // Offset records the distance between initial grip point and handle center
             m_grabOffsetZ = handProjectionZ - handlePosZ;
+            m_grabHandleZ = handlePosZ;
         }
     }
 
@@ -167,6 +169,7 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
 
             // Place the slide at the Forward position, leaving the bolt in the chambered position
             m_curWeaponZ = zForward;
+            m_grabHandleZ = zForward;
             SetHandlePositionZ(zForward);
 
             if (Weapon.Bolt != null)
@@ -299,8 +302,8 @@ public class AdvanceClosedBoltForeHandle : ClosedBoltForeHandle
             float handProjectionZ = Weapon.transform.InverseTransformPoint(closestOnSegment).z;
 
             // Calculate delta relative to where the player initially grabbed it
-            float deltaZ = (handProjectionZ - zForward - m_grabOffsetZ) * TravelSensitivity;
-            float targetZ = zForward + deltaZ;
+            float deltaZ = (handProjectionZ - m_grabHandleZ - m_grabOffsetZ) * TravelSensitivity;
+            float targetZ = m_grabHandleZ + deltaZ;
 
             if (isSlideLocked && !releaseHeld)
             {

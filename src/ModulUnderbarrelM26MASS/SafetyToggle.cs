@@ -178,7 +178,7 @@ public class SafetyToggle : FVRInteractiveObject
     {
         if (!_isGloballySafe)
         {
-            ApplyModeToWeapon(1);
+            ApplyModeToWeapon(CurModeIndex);
         }
         else
         {

@@ -69,14 +69,14 @@ public class MultipleGroupIDPlugin : BaseUnityPlugin
     {
         if (ModularWorkshopManager.ModularWorkshopPartsGroupsDictionary == null) return;
 
-        // 1. Scan loaded scene objects
+        // 1. Scan loaded prefabs (scene copies are skipped)
         MultipleGroupIDAttachment[] sceneParts = Resources.FindObjectsOfTypeAll<MultipleGroupIDAttachment>();
         if (sceneParts != null && sceneParts.Length > 0)
         {
             for (int s = 0; s < sceneParts.Length; s++)
             {
                 MultipleGroupIDAttachment part = sceneParts[s];
-                if (part != null && part.gameObject != null && part.AdditionalGroupIDs != null && part.AdditionalGroupIDs.Length > 0)
+                if (part != null && part.gameObject != null && !part.gameObject.scene.IsValid() && part.AdditionalGroupIDs != null && part.AdditionalGroupIDs.Length > 0)
                 {
                     InjectPrefabIntoGroups(part.gameObject, part.AdditionalGroupIDs);
                 }

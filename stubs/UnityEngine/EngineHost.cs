@@ -186,7 +186,7 @@ namespace UnityEngine
             if (!ReferenceEquals(o, null) && !o.m_destroyed && !s_pendingDestroy.Contains(o)) s_pendingDestroy.Add(o);
         }
 
-        private static void DestroyNow(Object o)
+        internal static void DestroyNow(Object o)
         {
             if (o.m_destroyed) return;
             GameObject go = o as GameObject;
@@ -263,6 +263,7 @@ namespace UnityEngine
         {
             GameObject go = new GameObject(source.name);
             go.SetActiveQuietly(false);
+            go.m_inScene = true;
             go.layer = source.layer;
             go.transform.AttachQuietly(parent);
             go.transform.localPosition = source.transform.localPosition;
@@ -392,6 +393,8 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name;
+        internal bool m_valid;
+        public bool IsValid() { return m_valid; }
     }
 
     public enum LoadSceneMode { Single, Additive }
@@ -404,7 +407,7 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(string sceneName)
         {
             Action<Scene, LoadSceneMode> handler = sceneLoaded;
-            if (handler != null) handler(new Scene { name = sceneName }, LoadSceneMode.Single);
+            if (handler != null) handler(new Scene { name = sceneName, m_valid = true }, LoadSceneMode.Single);
         }
     }
 }

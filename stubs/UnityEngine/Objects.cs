@@ -28,6 +28,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object { return EngineHost.Clone(original, null); }
         public static T Instantiate<T>(T original, Transform parent) where T : Object { return EngineHost.Clone(original, parent); }
         public static void Destroy(Object obj) { EngineHost.QueueDestroy(obj); }
+        public static void DestroyImmediate(Object obj) { EngineHost.DestroyNow(obj); }
 
         /// <summary>Live components of type T on active GameObjects.</summary>
         public static T[] FindObjectsOfType<T>() where T : Object
@@ -51,6 +52,7 @@ namespace UnityEngine
         internal readonly List<Component> m_components = new List<Component>();
         private readonly Transform m_transform;
         private bool m_activeSelf = true;
+        internal bool m_inScene;
         public int layer;
 
         public GameObject() : this("New Game Object") { }
@@ -64,6 +66,8 @@ namespace UnityEngine
         }
 
         public Transform transform { get { return m_transform; } }
+        /// <summary>Instantiate's copies are in the scene; objects built in code stand for loaded assets and are in none.</summary>
+        public SceneManagement.Scene scene { get { return new SceneManagement.Scene { m_valid = m_inScene }; } }
         public bool activeSelf { get { return m_activeSelf; } }
         public bool activeInHierarchy
         {

@@ -58,6 +58,7 @@ public class ModularAttachableTubeFed : MonoBehaviour
 
     private bool m_originalHasTrigger;
     private bool m_originalHasSafety;
+    private bool m_originalHasActiveShoulderStock;
     private float m_originalTriggerBreakThreshold;
     private float m_originalTriggerResetThreshold;
     private FireArmRoundType m_originalRoundType;
@@ -233,6 +234,7 @@ public class ModularAttachableTubeFed : MonoBehaviour
 
         m_originalHasTrigger = TubeFed.HasTrigger;
         m_originalHasSafety = TubeFed.HasSafety;
+        m_originalHasActiveShoulderStock = TubeFed.HasActiveShoulderStock;
         m_originalTriggerBreakThreshold = TubeFed.TriggerBreakThreshold;
         m_originalTriggerResetThreshold = TubeFed.TriggerResetThreshold;
         m_originalRoundType = TubeFed.RoundType;
@@ -596,12 +598,12 @@ public class ModularAttachableTubeFed : MonoBehaviour
         Transform activeMagMount = null;
         Transform activeMagEject = null;
         Transform activeStock = DefaultStock;
-        bool activeStockIsVirtual = false;
+        bool activeStockIsVirtual = m_originalHasActiveShoulderStock && DefaultStock != null;
         string activeStockName = "Factory Default";
         Transform activeTrigger = DefaultTrigger;
         bool stateHasTrigger = m_originalHasTrigger && DefaultTrigger != null;
         Transform activeSafety = DefaultSafety;
-        bool stateHasSafety = m_originalHasSafety;
+        bool stateHasSafety = m_originalHasSafety && DefaultSafety != null;
         FireArmRoundType stateRoundType = m_originalRoundType;
         FireArmMagazineType stateMagazineType = m_originalMagazineType;
         FVRFireArmRecoilProfile stateRecoilProfile = m_originalRecoilProfile;
@@ -893,7 +895,7 @@ public class ModularAttachableTubeFed : MonoBehaviour
 
             if (typeMismatch)
             {
-                UnityEngine.Object.Destroy(col);
+                UnityEngine.Object.DestroyImmediate(col);
                 col = null;
             }
         }
