@@ -407,7 +407,7 @@ namespace UnityEngine.SceneManagement
         public static void LoadScene(string sceneName)
         {
             Action<Scene, LoadSceneMode> handler = sceneLoaded;
-            if (handler != null) handler(new Scene { name = sceneName, m_valid = true }, LoadSceneMode.Single);
+            if (handler != null) handler(new Scene { name = sceneName }, LoadSceneMode.Single);
         }
     }
 }
