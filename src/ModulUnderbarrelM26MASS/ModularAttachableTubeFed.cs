@@ -635,11 +635,11 @@ public class ModularAttachableTubeFed : MonoBehaviour
                 activeBarrel = barrel;
             }
 
-            ModularBarrelExtension breatheExt = part.GetComponent<ModularBarrelExtension>();
-            if (breatheExt == null) breatheExt = part.GetComponentInChildren<ModularBarrelExtension>();
-            if (breatheExt != null)
+            ModularBarrelExtension barrelExtension = part.GetComponent<ModularBarrelExtension>();
+            if (barrelExtension == null) barrelExtension = part.GetComponentInChildren<ModularBarrelExtension>();
+            if (barrelExtension != null)
             {
-                activeBarrelExtension = breatheExt;
+                activeBarrelExtension = barrelExtension;
             }
 
             ModularHandguard handguard = part.GetComponent<ModularHandguard>();
