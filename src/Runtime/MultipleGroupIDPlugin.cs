@@ -70,12 +70,12 @@ public class MultipleGroupIDPlugin : BaseUnityPlugin
         if (ModularWorkshopManager.ModularWorkshopPartsGroupsDictionary == null) return;
 
         // 1. Scan loaded prefabs (scene copies are skipped)
-        MultipleGroupIDAttachment[] sceneParts = Resources.FindObjectsOfTypeAll<MultipleGroupIDAttachment>();
-        if (sceneParts != null && sceneParts.Length > 0)
+        MultipleGroupIDAttachment[] loadedParts = Resources.FindObjectsOfTypeAll<MultipleGroupIDAttachment>();
+        if (loadedParts != null && loadedParts.Length > 0)
         {
-            for (int s = 0; s < sceneParts.Length; s++)
+            for (int s = 0; s < loadedParts.Length; s++)
             {
-                MultipleGroupIDAttachment part = sceneParts[s];
+                MultipleGroupIDAttachment part = loadedParts[s];
                 if (part != null && part.gameObject != null && !part.gameObject.scene.IsValid() && part.AdditionalGroupIDs != null && part.AdditionalGroupIDs.Length > 0)
                 {
                     InjectPrefabIntoGroups(part.gameObject, part.AdditionalGroupIDs);
@@ -109,8 +109,8 @@ public class MultipleGroupIDPlugin : BaseUnityPlugin
 
     private void InjectPrefabIntoGroups(GameObject prefab, string[] targetGroupIDs)
     {
-        ModularWeaponPart modWeapon = prefab.GetComponent<ModularWeaponPart>();
-        string partName = modWeapon != null ? modWeapon.Name : prefab.name;
+        ModularWeaponPart weaponPart = prefab.GetComponent<ModularWeaponPart>();
+        string partName = weaponPart != null ? weaponPart.Name : prefab.name;
         int prefabID = prefab.GetInstanceID();
 
         for (int i = 0; i < targetGroupIDs.Length; i++)
