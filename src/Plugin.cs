@@ -29,7 +29,7 @@ namespace Melvelin.ModulUnderbarrelM26MASS
 
         private void LoadAssets()
         {
-            var harmony = HarmonyLib.Harmony.CreateAndPatchAll(Assembly.GetExecutingAssembly(), "Melvelin.ModulUnderbarrelM26MASS");
+            HarmonyLib.Harmony.CreateAndPatchAll(Assembly.GetExecutingAssembly(), "Melvelin.ModulUnderbarrelM26MASS");
             OtherLoader.OtherLoader.RegisterDirectLoad(BasePath, "Melvelin.ModulUnderbarrelM26MASS", "", "", "modulunderbarrelm26_receiver", "");
             GameAPI.PreloadAllAssets(Path.Combine(BasePath, "mw_modulunderbarrelm26mass"));
         }
